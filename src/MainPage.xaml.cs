@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
-using Windows.System;
 using Windows.ApplicationModel;
 using System.Windows.Controls;
-using Windows.Phone.Media.Capture;
 using CompanyHub.ViewModels;
 
 namespace CompanyHub

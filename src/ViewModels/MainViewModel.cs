@@ -10,7 +10,6 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using Windows.Graphics.Imaging;
 using Windows.Phone.Management.Deployment;
 using Windows.Phone.Storage.SharedAccess;
 using Windows.Storage;
@@ -188,7 +187,7 @@ namespace CompanyHub.ViewModels
                 using (WebClient webClient = new WebClient())
                 {
                     webClient.Encoding = Encoding.UTF8;
-                    jsonDataController = await WebRequestHelper.DownloadStringTask(webClient, new Uri(@"http://203.0.113.10/app/wp8/AppList.json"));
+                    jsonDataController = await WebRequestHelper.DownloadStringTask(webClient, new Uri(Environment.GetEnvironmentVariable("COMPANYHUB_APPLIST_URL") ?? @"http://203.0.113.10/app/wp8/AppList.json"));
                 }
                 if (!IsolatedStorageSettings.ApplicationSettings.Contains(keyName))
                 {
