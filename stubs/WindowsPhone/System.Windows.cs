@@ -142,6 +142,7 @@ namespace System.Windows
                 }
                 else if (property == null || !property.CanWrite)
                 {
+                    continue; // the stand-in has no such property
                 }
                 else if (text.StartsWith("{Binding "))
                 {
