@@ -39,7 +39,8 @@ namespace CompanyHub
 
         protected override async void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
-            if (!App.ViewModel.IsDataLoaded)
+            // A load that is still running (the loading bar shows) is not started again.
+            if (!App.ViewModel.IsDataLoaded && !IsLoadingAnimationVisible)
             {
                 ReloadData();
             }
@@ -68,13 +69,14 @@ namespace CompanyHub
                     {
                         IEnumerable<Windows.ApplicationModel.Package> packages = Windows.Phone.Management.Deployment.InstallationManager.FindPackagesForCurrentPublisher();
                         // Matches the package name to the catalogue Name case-insensitively;
-                        // Single throws on zero or several matches, and the empty catch below then
-                        // drops the launch without any message.
+                        // Single throws on zero or several matches, and the catch below then
+                        // says that the launch failed.
                         var package = packages.Single(a => a.Id.Name.ToLower().Equals(app.Name.ToLower()));
                         package.Launch("");
                     }
                     catch (Exception)
                     {
+                        System.Windows.MessageBox.Show("启动失败！");
                     }
                     return;
                 }
@@ -131,10 +133,13 @@ namespace CompanyHub
                 appName.Margin = new System.Windows.Thickness(20, 0, 0, 15);
                 appName.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
                 appName.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Bottom);
-                // Single throws unless exactly one catalogue entry matches this Id
-                // case-insensitively, so a tile can only be built for an installed app that also
-                // appears in CompanyApps.
-                MainViewModel.AppInfo appFromAvaliableList = App.ViewModel.CompanyApps.Single(a => a.Id.ToLower().Equals(item.Id.ToLower()));
+                // A tile is built only for an installed app that matches a catalogue entry's Id
+                // case-insensitively; an app missing from CompanyApps gets no tile.
+                MainViewModel.AppInfo appFromAvaliableList = App.ViewModel.CompanyApps.SingleOrDefault(a => a.Id.ToLower().Equals(item.Id.ToLower()));
+                if (appFromAvaliableList == null)
+                {
+                    continue;
+                }
                 Image applogo = new Image()
                 {
                     Stretch = System.Windows.Media.Stretch.Uniform,
@@ -194,8 +199,8 @@ namespace CompanyHub
                     async() =>
                     {
                         // Only a completed operation whose package reports Installed changes the
-                        // state and refreshes the installed tiles; any other outcome leaves the
-                        // state as the progress handler last set it.
+                        // state and refreshes the installed tiles; any other outcome sets the state
+                        // back to NotInstalled.
                         if (status == AsyncStatus.Completed)
                         {
                             if (info.GetResults().InstallState == Windows.Management.Deployment.PackageInstallState.Installed)
@@ -206,6 +211,10 @@ namespace CompanyHub
                                 await App.ViewModel.LoadInstalledApps();
                                 InitInstalledAppPanel();
                             }
+                        }
+                        if (app.InstallState != MainViewModel.AppInfo.PackageInstallState.Installed)
+                        {
+                            app.InstallState = MainViewModel.AppInfo.PackageInstallState.NotInstalled;
                         }
                     }));
         }

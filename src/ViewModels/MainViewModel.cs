@@ -187,7 +187,18 @@ namespace CompanyHub.ViewModels
                 using (WebClient webClient = new WebClient())
                 {
                     webClient.Encoding = Encoding.UTF8;
-                    jsonDataController = await WebRequestHelper.DownloadStringTask(webClient, new Uri(Environment.GetEnvironmentVariable("COMPANYHUB_APPLIST_URL") ?? @"http://203.0.113.10/app/wp8/AppList.json"));
+                    try
+                    {
+                        jsonDataController = await WebRequestHelper.DownloadStringTask(webClient, new Uri(Environment.GetEnvironmentVariable("COMPANYHUB_APPLIST_URL") ?? @"http://203.0.113.10/app/wp8/AppList.json"));
+                    }
+                    catch (WebException)
+                    {
+                        // The server can't be reached: the kept catalogue is used, as offline.
+                        if (!IsolatedStorageSettings.ApplicationSettings.TryGetValue(keyName, out jsonDataController))
+                        {
+                            return;
+                        }
+                    }
                 }
                 if (!IsolatedStorageSettings.ApplicationSettings.Contains(keyName))
                 {
@@ -261,6 +272,7 @@ namespace CompanyHub.ViewModels
                 catch (Exception e)
                 {
                      Console.WriteLine(e.ToString());
+                     System.Windows.MessageBox.Show("启动失败！");
                 }
             }
             

@@ -42,11 +42,21 @@ public class CompanyHubTests
         {
             File.Copy(Path.Combine(Server, "app/wp8", xap + ".xap"), Path.Combine(Phone, xap + ".xap"));
         }
+        return Loaded(Open());
+    }
+
+    /// <summary>Starts the app on the phone as it stands, as the shell does.</summary>
+    static MainPage Open()
+    {
         typeof(App).GetField("viewModel", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Console.SetOut(output = new StringWriter());
         new App();
         App.RootFrame.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
-        MainPage page = (MainPage)App.RootFrame.Content;
+        return (MainPage)App.RootFrame.Content;
+    }
+
+    static MainPage Loaded(MainPage page)
+    {
         Assert.True(SpinWait.SpinUntil(() => !page.IsLoadingAnimationVisible, 10000));
         return page;
     }
@@ -62,7 +72,10 @@ public class CompanyHubTests
         Process shell = Process.Start(new ProcessStartInfo("unshare", "-n dotnet PhoneShell.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true });
         shell.StandardInput.Write(input);
         shell.StandardInput.Close();
-        return shell.StandardOutput.ReadToEnd();
+        string text = shell.StandardOutput.ReadToEnd();
+        shell.WaitForExit();
+        Assert.Equal(0, shell.ExitCode);
+        return text;
     }
 
     [Fact]
@@ -75,6 +88,17 @@ public class CompanyHubTests
         Assert.Equal(new[] { "通讯录" }, Tiles(page, "InstalledAppLineOne"));
         Assert.Empty(Tiles(page, "InstalledAppLineTwo"));
         Assert.Contains("考勤", (string)IsolatedStorageSettings.ApplicationSettings["AppList"]);
+    }
+
+    [Fact]
+    public void ReturningToThePageWhileItLoadsLoadsOnce()
+    {
+        Start();
+        MainPage page = Open();
+        typeof(MainPage).GetMethod("OnNavigatedTo", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { null });
+        Loaded(page);
+        Thread.Sleep(500);
+        Assert.Equal(4, App.ViewModel.CompanyApps.Count);
     }
 
     [Fact]
@@ -92,7 +116,17 @@ public class CompanyHubTests
         string kept = Shell("tap 4\n");
         Assert.Contains("[4] 考勤", kept);
         Assert.Contains("请连接网络", kept);
+        Environment.SetEnvironmentVariable("COMPANYHUB_APPLIST_URL", "http://127.0.0.1:1/app/wp8/AppList.json");
+        try
+        {
+            Assert.Equal(4, ((LongListSelector)Loaded(Open()).FindName("CompanyAppList")).ItemsSource.Cast<object>().Count());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COMPANYHUB_APPLIST_URL", "http://127.0.0.1:8080/app/wp8/AppList.json");
+        }
         File.Delete(Path.Combine(Phone, "ApplicationSettings.json"));
+        File.Copy(Path.Combine(Server, "app/wp8/contacts.xap"), Path.Combine(Phone, "contacts.xap"));
         Assert.DoesNotContain("考勤", Shell(""));
     }
 
