@@ -116,6 +116,7 @@ public class CompanyHubTests
         string kept = Shell("tap 4\n");
         Assert.Contains("[4] 考勤", kept);
         Assert.Contains("请连接网络", kept);
+        string url = Environment.GetEnvironmentVariable("COMPANYHUB_APPLIST_URL");
         Environment.SetEnvironmentVariable("COMPANYHUB_APPLIST_URL", "http://127.0.0.1:1/app/wp8/AppList.json");
         try
         {
@@ -123,7 +124,7 @@ public class CompanyHubTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("COMPANYHUB_APPLIST_URL", "http://127.0.0.1:8080/app/wp8/AppList.json");
+            Environment.SetEnvironmentVariable("COMPANYHUB_APPLIST_URL", url);
         }
         File.Delete(Path.Combine(Phone, "ApplicationSettings.json"));
         File.Copy(Path.Combine(Server, "app/wp8/contacts.xap"), Path.Combine(Phone, "contacts.xap"));
