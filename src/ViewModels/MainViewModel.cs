@@ -180,7 +180,7 @@ namespace CompanyHub.ViewModels
         {
             //判断当前程序的安装状态。
             this._companyApps.Clear();
-            var jsonDataController = string.Empty;
+            var appListJson = string.Empty;
             //Verify whether an application has an Internet access.
             if (NetworkInterface.GetIsNetworkAvailable())
             {
@@ -189,12 +189,12 @@ namespace CompanyHub.ViewModels
                     webClient.Encoding = Encoding.UTF8;
                     try
                     {
-                        jsonDataController = await WebRequestHelper.DownloadStringTask(webClient, new Uri(Environment.GetEnvironmentVariable("COMPANYHUB_APPLIST_URL") ?? @"http://203.0.113.10/app/wp8/AppList.json"));
+                        appListJson = await WebRequestHelper.DownloadStringTask(webClient, new Uri(Environment.GetEnvironmentVariable("COMPANYHUB_APPLIST_URL") ?? @"http://203.0.113.10/app/wp8/AppList.json"));
                     }
                     catch (WebException)
                     {
                         // The server can't be reached: the kept catalogue is used, as offline.
-                        if (!IsolatedStorageSettings.ApplicationSettings.TryGetValue(keyName, out jsonDataController))
+                        if (!IsolatedStorageSettings.ApplicationSettings.TryGetValue(keyName, out appListJson))
                         {
                             return;
                         }
@@ -204,13 +204,13 @@ namespace CompanyHub.ViewModels
                 {
                     IsolatedStorageSettings.ApplicationSettings.Add(keyName, string.Empty);
                 }
-                IsolatedStorageSettings.ApplicationSettings[keyName] = jsonDataController;
+                IsolatedStorageSettings.ApplicationSettings[keyName] = appListJson;
             }
-            else if (!IsolatedStorageSettings.ApplicationSettings.TryGetValue(keyName, out jsonDataController))
+            else if (!IsolatedStorageSettings.ApplicationSettings.TryGetValue(keyName, out appListJson))
             {
                 return;
             }
-            List<AppInfo> appInfoList = JsonHelper.Deserialize<List<AppInfo>>(jsonDataController);
+            List<AppInfo> appInfoList = JsonHelper.Deserialize<List<AppInfo>>(appListJson);
             IEnumerable<Windows.ApplicationModel.Package> pkgs = InstallationManager.FindPackagesForCurrentPublisher();
             var installedPkgIDs = pkgs.Select(a => a.Id.ProductId.ToLower()).ToList();
             foreach (AppInfo info in appInfoList)
