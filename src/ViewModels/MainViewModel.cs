@@ -112,19 +112,16 @@ namespace CompanyHub.ViewModels
             {
                 get
                 {
-                    var st = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication();
-                    
                     if(ImagePath.Contains("http"))
                     {
                         return new BitmapImage(new Uri(_ImageUri, UriKind.Absolute));
                     }
-                    
+                    else
                     {
                         BitmapImage bitmapImage = new BitmapImage();
                         using (System.IO.IsolatedStorage.IsolatedStorageFile fileStorage = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication())
                         {
-                            String path = this._ImageUri;
-                            using (System.IO.IsolatedStorage.IsolatedStorageFileStream fileStorageStream = fileStorage.OpenFile(path, System.IO.FileMode.Open))
+                            using (System.IO.IsolatedStorage.IsolatedStorageFileStream fileStorageStream = fileStorage.OpenFile(this._ImageUri, System.IO.FileMode.Open))
                             {
                                 bitmapImage.SetSource(fileStorageStream);
                             }
