@@ -56,14 +56,14 @@ namespace CompanyHub
                 // Clearing the selection straight away lets the same item raise SelectionChanged
                 // again on the next tap; without it, tapping the selected item twice does nothing.
                 this.CompanyAppList.SelectedItem = null;
-                MainViewModel.AppInfo app = (e.AddedItems[0] as MainViewModel.AppInfo);
+                MainViewModel.AppInfo app = e.AddedItems[0] as MainViewModel.AppInfo;
                 // A tap on an app that is still installing is ignored, so a second install of the
                 // same package is never started from the list.
-                if (app.InstallState.Equals((MainViewModel.AppInfo.PackageInstallState.Installing)))
+                if (app.InstallState.Equals(MainViewModel.AppInfo.PackageInstallState.Installing))
                 {
                     return;                  
                 }
-                else if (app.InstallState.Equals((MainViewModel.AppInfo.PackageInstallState.Installed)))
+                else if (app.InstallState.Equals(MainViewModel.AppInfo.PackageInstallState.Installed))
                 {
                     try
                     {

@@ -253,7 +253,7 @@ namespace CompanyHub.ViewModels
             static string ROUTES_FOLDER_NAME = "ROUTES_FOLDER";
             public async Task LoadAppICON()
             {
-                this._imagePath = await (this.ProcessExternalFile(this.currentApp.GetThumbnailToken()));
+                this._imagePath = await this.ProcessExternalFile(this.currentApp.GetThumbnailToken());
             }
 
             /// <summary>
