@@ -248,9 +248,9 @@ namespace CompanyHub.ViewModels
             }
             public string Name { get { return this.currentApp.Id.Name; } }
             /// <summary>
-            /// 路线缩略存储位置
+            /// 图标缩略存储位置
             /// </summary>
-            static string ROUTES_FOLDER_NAME = "ROUTES_FOLDER";
+            static string ICON_FOLDER_NAME = "ROUTES_FOLDER";
             public async Task LoadAppICON()
             {
                 this._imagePath = await this.ProcessExternalFile(this.currentApp.GetThumbnailToken());
@@ -282,7 +282,7 @@ namespace CompanyHub.ViewModels
             public async Task<string> ProcessExternalFile(string fileToken)
             {
                 //Create a folder to save the copied file.
-                StorageFolder sFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(ROUTES_FOLDER_NAME, CreationCollisionOption.OpenIfExists);
+                StorageFolder sFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(ICON_FOLDER_NAME, CreationCollisionOption.OpenIfExists);
 
                 String newFileNameString = SharedStorageAccessManager.GetSharedFileName(fileToken);
                 StorageFile copiedFile = await SharedStorageAccessManager.CopySharedFileAsync(sFolder, newFileNameString, NameCollisionOption.GenerateUniqueName, fileToken);
